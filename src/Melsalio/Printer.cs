@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Drawing;
 using System.Runtime.InteropServices;
 
 #endregion
@@ -89,11 +90,23 @@ namespace Melsalio
 		}
 
 		/// <summary>
-		/// Always returns false; no document is printed.
+		/// Prints the text on the printer as a document with that name; false when the printer isn't
+		/// installed.
 		/// </summary>
 		public static bool PrintDocument (string name, string printer, string text)
 		{
-			return false;
+			// Mono throws on a PrinterName that isn't installed, so it is looked up first.
+			if (Array.IndexOf(List().Split('|'), printer) < 0) return false;
+			System.Drawing.Printing.PrintDocument doc = new System.Drawing.Printing.PrintDocument();
+			doc.DocumentName = name;
+			doc.PrinterSettings.PrinterName = printer;
+			doc.PrintPage += (sender, e) =>
+			{
+				using (Font font = new Font(FontFamily.GenericMonospace, 10))
+					e.Graphics.DrawString(text, font, Brushes.Black, e.MarginBounds);
+			};
+			doc.Print();
+			return true;
 		}
 	}
 }
