@@ -17,7 +17,10 @@ namespace KioskoXP.Tests
 		{
 			string text = "";
 			for (Stopwatch w = Stopwatch.StartNew(); !text.Contains(expected) && w.ElapsedMilliseconds < 15000; Thread.Sleep(100))
-				text = Encoding.ASCII.GetString(File.ReadAllBytes(Receipt), (int)from, (int)(new FileInfo(Receipt).Length - from));
+			{
+				byte[] bytes = File.ReadAllBytes(Receipt);
+				text = Encoding.ASCII.GetString(bytes, (int)from, bytes.Length - (int)from);
+			}
 			return text;
 		}
 
