@@ -54,7 +54,7 @@ namespace Gateway
 				}
 
 				// The batch close runs on a background thread; until it finishes, ASYNC.RESULT
-				// returns the {"async": op} placeholder, then the full result.
+				// returns the {"async": op} placeholder, then the full result, or "" on failure.
 				if (op.Equals("ASYNC.BATCHCLOSE"))
 				{
 					result.Add("async", op);
@@ -226,9 +226,11 @@ namespace Gateway
 			return result.ToString();
 		}
 
+		// A failure on the background thread answers "", as Send does.
 		private static void async_BatchClose()
 		{
-			async_Result = BatchClose();
+			try { async_Result = BatchClose(); }
+			catch (Exception e) { Console.WriteLine(e.StackTrace); async_Result = ""; }
 		}
 
 		/// <summary>
