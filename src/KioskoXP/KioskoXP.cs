@@ -85,7 +85,7 @@ namespace KioskoXP
         private void Navigate()
         {
             cio.Visible = false;
-            string url = "http://kiosk.example/1.8/";
+            string url = "https://kiosk.example/1.8/";
             url += app + ".html";
 
             Console.WriteLine(url);

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,22 @@ namespace KioskoXP.Tests
 		// The form's data/ lies beside Application.ExecutablePath, the test host's file here.
 		internal static readonly KioskoXP Form = new KioskoXP("mini");
 		internal static readonly string Data = Path.GetDirectoryName(Application.ExecutablePath) + "/data";
+
+		[Fact]
+		public void StartsOnTheKioskPageOverHttps()
+		{
+			// Mono's WebBrowser has no engine to report its Url; the form writes the one it opens.
+			TextWriter stdout = Console.Out;
+			StringWriter output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				using (KioskoXP form = new KioskoXP("mini"))
+					Assert.Same(form, ((WebBrowser)form.Controls[0]).ObjectForScripting);
+			}
+			finally { Console.SetOut(stdout); }
+			Assert.Equal("https://kiosk.example/1.8/mini.html", output.ToString().Trim());
+		}
 
 		[Fact]
 		public void ScreenModes()
