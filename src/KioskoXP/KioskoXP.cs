@@ -95,9 +95,9 @@ namespace KioskoXP
                 cio.Refresh(WebBrowserRefreshOption.Completely);
                 cio.Visible = true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                
+                Console.WriteLine(e.Message);
             }
         }
 
