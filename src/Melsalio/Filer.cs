@@ -51,12 +51,10 @@ namespace Melsalio
 			dialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 			if (dialog.ShowDialog() != DialogResult.OK) return false;
 			if (dialog.FileName.Length == 0) return false;
-			System.IO.Stream fs = dialog.OpenFile();
 			// ASCII encoding turns every non-ASCII character into '?', so saved text keeps only
 			// 7-bit characters.
 			byte[] bytes = Encoding.ASCII.GetBytes(text);
-			fs.Write(bytes,0,bytes.Length);
-			fs.Close();
+			using (System.IO.Stream fs = dialog.OpenFile()) fs.Write(bytes,0,bytes.Length);
 			return true;
 		}
 
