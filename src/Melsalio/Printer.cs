@@ -73,9 +73,9 @@ namespace Melsalio
 						// Write your bytes.
 						IntPtr pBytes = Marshal.StringToCoTaskMemAnsi(text);
 						Int32 dwBytesWritten=0;
-						// The count is the string length in characters, which matches the ANSI
-						// buffer only while each character maps to one byte.
-						bSuccess=WritePrinter(hPrinter, pBytes, text.Length, out dwBytesWritten);
+						// The count is the ANSI buffer's length in bytes, in the encoding that
+						// StringToCoTaskMemAnsi uses, so no byte of a multibyte character is cut off.
+						bSuccess=WritePrinter(hPrinter, pBytes, System.Text.Encoding.Default.GetByteCount(text), out dwBytesWritten);
 						Marshal.FreeCoTaskMem(pBytes);
 						EndPagePrinter(hPrinter);
 					}

@@ -19,7 +19,7 @@ namespace KioskoXP.Tests
 			for (Stopwatch w = Stopwatch.StartNew(); !text.Contains(expected) && w.ElapsedMilliseconds < 15000; Thread.Sleep(100))
 			{
 				byte[] bytes = File.ReadAllBytes(Receipt);
-				text = Encoding.ASCII.GetString(bytes, (int)from, bytes.Length - (int)from);
+				text = Encoding.UTF8.GetString(bytes, (int)from, bytes.Length - (int)from);
 			}
 			return text;
 		}
@@ -33,7 +33,7 @@ namespace KioskoXP.Tests
 		[Fact]
 		public void RawTextReachesThePrinter()
 		{
-			string text = "RAW " + Guid.NewGuid() + "\n";
+			string text = "RAW Año " + Guid.NewGuid() + "\n";
 			long from = new FileInfo(Receipt).Length;
 			Assert.True(BridgeTests.Form.melsalio_print("receipt", "raw", text));
 			Assert.Equal(text, Printed(from, text));
