@@ -16,15 +16,15 @@ namespace KioskoXP
         private string root;
         private bool fullscreen;
         private System.ComponentModel.IContainer components = null;
-        private System.Windows.Forms.WebBrowser cio;
+        private System.Windows.Forms.WebBrowser browser;
 
         public KioskoXP(string app)
         {
             InitializeComponent();
             ContextMenuStrip = new ContextMenuStrip();
             ContextMenuStrip.Opening += OnMenuPopup;
-            cio.ObjectForScripting = this;
-            cio.ContextMenuStrip = ContextMenuStrip;
+            browser.ObjectForScripting = this;
+            browser.ContextMenuStrip = ContextMenuStrip;
 
             this.app = app;
             root = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath).Replace('\\', '/');
@@ -58,7 +58,7 @@ namespace KioskoXP
             }
             else if (menu.Name.Equals("reload"))
             {
-                cio.Refresh(WebBrowserRefreshOption.Completely);
+                browser.Refresh(WebBrowserRefreshOption.Completely);
             }
             else if (menu.Name.Equals("exit"))
             {
@@ -84,16 +84,16 @@ namespace KioskoXP
         
         private void Navigate()
         {
-            cio.Visible = false;
+            browser.Visible = false;
             string url = "https://kiosk.example/1.8/";
             url += app + ".html";
 
             Console.WriteLine(url);
             try
             {
-                cio.Url = new Uri(url);
-                cio.Refresh(WebBrowserRefreshOption.Completely);
-                cio.Visible = true;
+                browser.Url = new Uri(url);
+                browser.Refresh(WebBrowserRefreshOption.Completely);
+                browser.Visible = true;
             }
             catch (Exception e)
             {
@@ -188,25 +188,25 @@ namespace KioskoXP
 
         private void InitializeComponent()
         {
-            this.cio = new System.Windows.Forms.WebBrowser();
+            this.browser = new System.Windows.Forms.WebBrowser();
             this.SuspendLayout();
             // 
-            // cio
+            // browser
             // 
-            this.cio.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.cio.IsWebBrowserContextMenuEnabled = false;
-            this.cio.Location = new System.Drawing.Point(0, 0);
-            this.cio.MinimumSize = new System.Drawing.Size(20, 20);
-            this.cio.Name = "cio";
-            this.cio.Size = new System.Drawing.Size(800, 450);
-            this.cio.TabIndex = 0;
+            this.browser.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.browser.IsWebBrowserContextMenuEnabled = false;
+            this.browser.Location = new System.Drawing.Point(0, 0);
+            this.browser.MinimumSize = new System.Drawing.Size(20, 20);
+            this.browser.Name = "browser";
+            this.browser.Size = new System.Drawing.Size(800, 450);
+            this.browser.TabIndex = 0;
             // 
             // KioskoXP
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(800, 450);
-            this.Controls.Add(this.cio);
+            this.Controls.Add(this.browser);
             this.Name = "KioskoXP";
             this.ShowIcon = false;
             this.Text = "KioskoXP";
