@@ -22,10 +22,10 @@ namespace KioskoXP
 			Boolean firstInstance;
 			// The named mutex lets only one process run; KeepAlive keeps it from being collected
 			// while the form runs, which would release the lock.
-			Mutex singeltonMutex = new Mutex(true, "pelnotro.kioskoxp", out firstInstance );
+			Mutex singletonMutex = new Mutex(true, "pelnotro.kioskoxp", out firstInstance );
 			if ( !firstInstance ) { MessageBox.Show( "Another instance of Pelnotro KioskoXP is already running." ); return; }
 			Application.Run(new KioskoXP(options));
-			GC.KeepAlive(singeltonMutex);
+			GC.KeepAlive(singletonMutex);
 		}
 	}
 }
