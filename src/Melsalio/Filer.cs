@@ -58,14 +58,14 @@ namespace Melsalio
 			return true;
 		}
 
-		public static bool Copy (string file0, string file1)
+		public static bool Copy (string source, string target)
 		{
-			if (!File.Exists(file0)) return false;
+			if (!File.Exists(source)) return false;
 			// The target is deleted first because File.Copy without overwrite throws when it
 			// exists; true only if the copy is there afterwards.
-			if (File.Exists(file1)) File.Delete(file1);
-			File.Copy(file0,file1);
-			return File.Exists(file1);
+			if (File.Exists(target)) File.Delete(target);
+			File.Copy(source,target);
+			return File.Exists(target);
 		}
 
 		public static void Delete (string file)
