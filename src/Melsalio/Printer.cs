@@ -10,7 +10,7 @@ namespace Melsalio
 {
 	public static class Printer
 	{
-		// Structure and API declarions:
+		// Structure and API declarations:
 		[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Ansi)] public class DOCINFOA
 		{
 			[MarshalAs(UnmanagedType.LPStr)] public string pDocName;
@@ -42,13 +42,13 @@ namespace Melsalio
 		public static string List()
 		{
 			// Printer names are joined with "|"; an empty string means no printers are installed.
-			string S = "";
+			string names = "";
 			foreach (string name in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
 			{
-				if (S.Length > 0) S+="|";
-				S+=name;
+				if (names.Length > 0) names+="|";
+				names+=name;
 			}
-			return S;
+			return names;
 		}
 
 		public static bool PrintRaw (string name, string printer, string text)
